@@ -104,7 +104,7 @@ namespace TorvaVex
         {
             // The trailing separator stops a sibling folder such as "data2" from matching root
             // "data". Paths compare case-insensitively, as Windows paths do.
-            var root = Path.GetFullPath(dataDir).TrimEnd('\\', '/') + "\\";
+            var root = Path.GetFullPath(dataDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             var file = Path.GetFullPath(full);
             if (!file.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return null;
             var rel = file.Substring(root.Length).Replace('\\', '/');
