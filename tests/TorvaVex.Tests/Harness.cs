@@ -111,6 +111,9 @@ namespace TorvaVex.Tests
         static Harness()
         {
             Console.SetOut(tap);
+            // As Program.Main sets them before it starts the connector.
+            ServicePointManager.DefaultConnectionLimit = 64;
+            ThreadPool.SetMinThreads(32, 32);
             Environment.SetEnvironmentVariable("KGSRV_TEST", "1");
             Environment.SetEnvironmentVariable("KGSRV_REMAP", "x.hub-relay.example:443=127.0.0.1:" + EchoPort);
             Environment.SetEnvironmentVariable("KGSRV_JOURNAL_MIN_S", "3");
@@ -150,7 +153,8 @@ namespace TorvaVex.Tests
             var w = Stopwatch.StartNew();
             while (!ok())
             {
-                if (w.Elapsed.TotalSeconds > seconds) throw new TimeoutException("condition not met in " + seconds + " s");
+                if (w.Elapsed.TotalSeconds > seconds) throw new TimeoutException("condition not met in " + seconds + " s; log:\n"
+                    + LogSince(Math.Max(0, LogLength - 4000)));
                 Thread.Sleep(200);
             }
         }
