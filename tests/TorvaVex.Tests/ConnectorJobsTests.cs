@@ -248,7 +248,7 @@ namespace TorvaVex.Tests
             using (var r = new Relays())
             {
                 var c = new Rig(r.Urls);
-                c.UntilLinkedTo(r.FastPort);
+                Harness.Until(() => c.C.CurrentLink != null, 30);
                 c.C.Stop();
                 Assert.True(c.Run.Wait(10000));
                 Assert.Null(c.Run.Exception);

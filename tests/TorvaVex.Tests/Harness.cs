@@ -15,7 +15,7 @@ using Xunit;
 
 namespace TorvaVex.Tests
 {
-    /// <summary>Two relay stand-ins, "fast" and "slow" (300 ms), sharing one store folder.</summary>
+    /// <summary>Two relay stand-ins, "fast" and "slow" (1 s later), sharing one store folder.</summary>
     internal sealed class Relays : IDisposable
     {
         public readonly string Store = Harness.TempDir("store");
@@ -25,7 +25,7 @@ namespace TorvaVex.Tests
         public Relays()
         {
             Start(FastPort, "fast", "");
-            Start(SlowPort, "slow", "--delay-ms 300");
+            Start(SlowPort, "slow", "--delay-ms 1000");
         }
 
         public string Urls { get { return Url(FastPort) + "," + Url(SlowPort); } }
