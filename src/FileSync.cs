@@ -798,7 +798,7 @@ namespace TorvaVex
                         var poll = GetJsonAsync("/kgsrv/sync/changes?epoch=" + Uri.EscapeDataString(epoch) + "&cursor=" + cursor
                                                 + "&wait=25&scope=" + ScopeVersion, ct);
                         // While the poll is pending, local work runs every 500 ms.
-                        while (!poll.IsCompleted)
+                        while (!poll.IsCompleted && !ct.IsCancellationRequested)
                         {
                             // Пока сервер держит запрос, отправляем свои касания и отложенное.
                             await Task.WhenAny(poll, Task.Delay(500, ct)).ConfigureAwait(false);

@@ -247,12 +247,15 @@ namespace TorvaVex.Tests
         {
             using (var r = new Relays())
             {
-                var c = new Rig(r.Urls);
-                Harness.Until(() => c.C.CurrentLink != null, 30);
-                c.C.Stop();
-                Assert.True(c.Run.Wait(10000));
-                Assert.Null(c.Run.Exception);
-                Assert.Contains("остановлен", c.Log);
+                // Stop while the sync's long poll is pending, from another thread as Ctrl+C does. Which of the
+                // poll's and the wait's cancellations runs first varies, so three connectors stop at once.
+                var rigs = Enumerable.Range(0, 3).Select(i => new Rig(r.Urls)).ToList();
+                Harness.Until(() => rigs[0].Log.Split(new[] { "сверено файлов" }, StringSplitOptions.None).Length == 4, 30);
+                Thread.Sleep(2000);
+                foreach (var c in rigs) new Thread(c.C.Stop).Start();
+                Assert.True(Task.WaitAll(rigs.Select(c => c.Run).ToArray(), 5000));
+                Assert.All(rigs, c => Assert.Null(c.Run.Exception));
+                Assert.Contains("остановлен", rigs[0].Log);
             }
         }
 
