@@ -54,7 +54,8 @@ internal static class Allowlist
         if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
         if (IPAddress.IsLoopback(ip)) return true;
         if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
-            return ip.IsIPv6LinkLocal || ip.IsIPv6SiteLocal || ip.IsIPv6Multicast || ip.Equals(IPAddress.IPv6Any);
+            return ip.IsIPv6LinkLocal || ip.IsIPv6SiteLocal || ip.IsIPv6Multicast || ip.Equals(IPAddress.IPv6Any)
+                || (ip.GetAddressBytes()[0] & 0xfe) == 0xfc; // unique local fc00::/7
         byte[] b = ip.GetAddressBytes();
         if (b[0] == 10 || b[0] == 127 || b[0] == 0) return true;
         if (b[0] == 172 && b[1] >= 16 && b[1] <= 31) return true;

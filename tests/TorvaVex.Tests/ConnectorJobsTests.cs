@@ -170,6 +170,7 @@ namespace TorvaVex.Tests
                     Assert.Equal(true, ok["eof"]);
                     var denied = Proto.ParseJson(Relays.Admin(r.FastPort, "game?host=evil.example&port=443&send=x"));
                     Assert.Equal("EDENIED", denied["err"]);
+                    Assert.Equal("EDENIED", Proto.ParseJson(Relays.Admin(r.FastPort, "game?host=fd00::1&port=30311&send=x"))["err"]);
                 }
             }
             finally { echo.Stop(); }
