@@ -732,7 +732,8 @@ namespace TorvaVex
 
         async Task PullAsync(string rel, string serverSha, CancellationToken ct, BusyOp busyOp = BusyOp.Reconcile)
         {
-            if (serverSha == null) { DeleteLocal(rel); SetBase(rel, null, null); return; }
+            // A file still there after the delete (held open) keeps its base and is retried like a busy write.
+            if (serverSha == null) { DeleteLocal(rel); if (File.Exists(Full(rel))) QueueBusy(rel, busyOp, null, true, false); else SetBase(rel, null, null); return; }
             var data = await DownloadAsync(rel, ct).ConfigureAwait(false);
             if (data == null) return;                                // сервер убрал файл тем временем
             try { WriteLocal(rel, data); }
@@ -1083,6 +1084,8 @@ namespace TorvaVex
                     // records.
                     var sha = data == null ? "" : Sha(data);
                     if (writtenByUs.TryGetValue(rel, out var mine) && mine == sha) continue;   // своя запись
+                    // Any other content is the user's, so a later return to our bytes is theirs too.
+                    writtenByUs.TryRemove(rel, out _);
                     var baseSha = BaseSha(rel);
                     // The base hash is passed as the server hash with serverKnown false.
                     // ReconcileAsync then sees only a local change and uploads.

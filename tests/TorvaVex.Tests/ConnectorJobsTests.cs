@@ -202,6 +202,15 @@ namespace TorvaVex.Tests
                     File.AppendAllText(Path.Combine(store, "emails", "m", "s.txt"), "server side\n");
                     Harness.Until(() => new[] { read(data, "emails/m/s.txt"), read(store, "emails/m/s.txt") }
                         .All(t => t.Contains("device side") && t.Contains("server side")), 30);
+                    // An edit taken back to the pulled copy is uploaded too.
+                    string pulled = read(data, "emails/m/s.txt");
+                    File.AppendAllText(Path.Combine(data, "emails", "m", "s.txt"), "undo me\n");
+                    // Once the long poll has brought that upload back too, only the revert itself can send it up.
+                    Func<long> cursor = () => Convert.ToInt64(((Dictionary<string, object>)c.Json("/health")["sync"])["cursor"]);
+                    Harness.Until(() => read(store, "emails/m/s.txt").Contains("undo me")
+                        && cursor() == File.ReadAllLines(Path.Combine(store, ".relay", "journal.log")).Length, 20);
+                    File.WriteAllText(Path.Combine(data, "emails", "m", "s.txt"), pulled);
+                    Harness.Until(() => read(store, "emails/m/s.txt") == pulled, 20);
 
                     string journal = Path.Combine(store, "emails", "m", "p", "assets.csv");
                     Directory.CreateDirectory(Path.GetDirectoryName(journal));
