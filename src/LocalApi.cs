@@ -105,7 +105,7 @@ internal sealed class LocalApi
                     if (have == buf.Length)
                     {
                         await WriteSimpleAsync(s, 431, "{\"ok\":false,\"error\":\"header too large\"}").ConfigureAwait(false);
-                        return;
+                        c.Close(); return;
                     }
                     int n = await s.ReadAsync(buf, have, buf.Length - have).ConfigureAwait(false);
                     // EOF before a complete header: an existing channel is only half-closed so
@@ -124,7 +124,7 @@ internal sealed class LocalApi
                 // Chunked bodies are not buffered; they are streamed raw after the loop.
                 if (!req.Chunked && req.ContentLength > 0)
                 {
-                    if (req.ContentLength > 64 * 1024 * 1024) { await WriteSimpleAsync(s, 413, "{\"ok\":false,\"error\":\"body too large\"}").ConfigureAwait(false); return; }
+                    if (req.ContentLength > 64 * 1024 * 1024) { await WriteSimpleAsync(s, 413, "{\"ok\":false,\"error\":\"body too large\"}").ConfigureAwait(false); c.Close(); return; }
                     body = new byte[req.ContentLength];
                     // Part or all of the body may already sit in buf behind the headers.
                     int got = Math.Min(have - consumed, body.Length);
@@ -171,7 +171,9 @@ internal sealed class LocalApi
                 // running engine — before the server sync they work normally.
                 if (!req.Path.StartsWith("/kgsrv/", StringComparison.Ordinal) && cur != null && cur.IsOpen && !owner.SyncReady)
                 {
-                    await WriteJsonAsync(s, 503, "{\"ok\":false,\"error\":\"Синхронизация данных с сервером…\"}").ConfigureAwait(false);
+                    await WriteJsonAsync(s, 503, "{\"ok\":false,\"error\":\"Синхронизация данных с сервером…\"}", req.Chunked).ConfigureAwait(false);
+                    // A chunked body is never read, so its connection closes after the reply.
+                    if (req.Chunked) { c.Close(); return; }
                     continue;
                 }
                 // Once a connection has a channel, every later request on it goes through that
@@ -184,13 +186,15 @@ internal sealed class LocalApi
                         if (req.Method == "POST") owner.UserAction();
                         var em = new Dictionary<string, object> { { "ok", false }, { "error", owner.OfflineText } };
                         if (owner.State == "denied" && !string.IsNullOrEmpty(owner.DenyCode)) em["code"] = owner.DenyCode;
-                        await WriteJsonAsync(s, 503, Proto.ToJson(em)).ConfigureAwait(false);
+                        await WriteJsonAsync(s, 503, Proto.ToJson(em), req.Chunked).ConfigureAwait(false);
+                        if (req.Chunked) { c.Close(); return; }
                         continue;
                     }
                     ch = await cur.OpenApiAsync(c, 120000).ConfigureAwait(false);
                     if (ch == null)
                     {
-                        await WriteJsonAsync(s, 503, "{\"ok\":false,\"error\":\"Движок на сервере не ответил\"}").ConfigureAwait(false);
+                        await WriteJsonAsync(s, 503, "{\"ok\":false,\"error\":\"Движок на сервере не ответил\"}", req.Chunked).ConfigureAwait(false);
+                        if (req.Chunked) { c.Close(); return; }
                         continue;
                     }
                 }
@@ -199,9 +203,9 @@ internal sealed class LocalApi
                 ch.OnFirstByte = Timed(req.Method, req.Path);
                 await ch.SendRawAsync(req.Head, 0, req.Head.Length).ConfigureAwait(false);
                 if (body.Length > 0) await ch.SendRawAsync(body, 0, body.Length).ConfigureAwait(false);
-                // After a chunked head, the connection switches to raw streaming and no further
-                // requests are parsed.
-                if (req.Chunked) break;
+                // After a chunked head or a WebSocket upgrade, the connection switches to raw
+                // streaming and no further requests are parsed.
+                if (req.Chunked || req.Upgrade) break;
                 // more requests pipelined in this read -> loop
             }
 

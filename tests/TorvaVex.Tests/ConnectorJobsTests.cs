@@ -140,6 +140,30 @@ namespace TorvaVex.Tests
                     Assert.Equal(11, Proto.ParseJson(Harness.Read(s).Body)["body_len"]);
                 }
                 Assert.Equal(401, Harness.Http(c.Port, "GET", "/ws", null, "Upgrade: websocket\r\nConnection: Upgrade\r\n").Code);
+                // With the secret the upgrade goes through, and the frames after it reach the engine (it echoes them).
+                using (var t = new TcpClient("127.0.0.1", c.Port))
+                {
+                    var s = t.GetStream();
+                    s.ReadTimeout = 5000;
+                    Harness.Send(s, Harness.Request("GET", "/ws", null, Auth + "Upgrade: websocket\r\nConnection: Upgrade\r\n"));
+                    Assert.Equal(101, Harness.Read(s).Code);
+                    var frame = new byte[] { 0x81, 0x82, 1, 2, 3, 4, (byte)('h' ^ 1), (byte)('i' ^ 2) };
+                    s.Write(frame, 0, frame.Length);
+                    Assert.Equal(frame, new BinaryReader(s).ReadBytes(frame.Length));
+                }
+            }
+            // Offline, a chunked body is not read: one 503, then the connection closes.
+            using (var off = new Rig(Relays.Url(Harness.FreePort())))
+            {
+                Harness.Until(() => off.Log.Contains("ни один сервер не ответил"), 30);
+                using (var t = new TcpClient("127.0.0.1", off.Port))
+                {
+                    var s = t.GetStream();
+                    s.ReadTimeout = 5000;
+                    Harness.Send(s, "POST /engine/c HTTP/1.1\r\nHost: x\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nhello\r\n0\r\n\r\n");
+                    Assert.Equal(503, Harness.Read(s).Code);
+                    Assert.Equal(-1, s.ReadByte());
+                }
             }
         }
 
