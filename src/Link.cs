@@ -21,25 +21,9 @@ namespace TorvaVex {
     /// мультиплексированные канальные потоки.</summary>
     internal sealed class Link {
         /// <summary>
-        /// Every message's payload starts this many bytes in; ConnectCoreAsync uses the literal 5
-        /// for the same offset.
+        /// Every message's payload starts this many bytes in.
         /// </summary>
         private const int HDR = 5;
-        private const byte T_HELLO = 1;
-        private const byte T_WELCOME = 2;
-        private const byte T_DENIED = 3;
-        private const byte T_NOTICE = 4;
-        private const byte T_KEYCHALLENGE = 5;
-        private const byte T_KEYANSWER = 6;
-        private const byte T_GAME_OPEN = 16;
-        private const byte T_GAME_OPEN_OK = 17;
-        private const byte T_GAME_OPEN_ERR = 18;
-        private const byte T_GAME = 19;
-        private const byte T_GAME_CLOSE = 20;
-        private const byte T_GAME_EOF = 21;
-        private const byte T_API_OPEN = 32;
-        private const byte T_PING = 64;
-        private const byte T_PONG = 65;
 
         private readonly ClientWebSocket ws;
         private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
@@ -127,17 +111,17 @@ namespace TorvaVex {
             ws.Options.SetRequestHeader("X-QuavoTra-Client", "connector/1 windows");
             await ws.ConnectAsync(new Uri(url), token).ConfigureAwait(false);
             Link link = new Link(ws, url) { onNotice = onNotice };
-            await link.SendAsync(Proto.PackJson(T_HELLO, 0, hello)).ConfigureAwait(false);
+            await link.SendAsync(Proto.PackJson(Proto.Hello, 0, hello)).ConfigureAwait(false);
             var first = await link.ReceiveMessageAsync(token).ConfigureAwait(false);
             byte[] buf = first.Item1;
             int len = first.Item2;
             if (buf == null) throw new IOException("сервер закрыл соединение");
             byte type; uint chan;
             Proto.Unpack(buf, len, out type, out chan);
-            var info = Proto.ParseJson(buf, 5, len - 5);
+            var info = Proto.ParseJson(buf, HDR, len - HDR);
             // Сервер может до WELCOME прислать вызов ключа устройства:
             // отвечаем подписью и ждём следующее сообщение.
-            if (type == T_KEYCHALLENGE) {
+            if (type == Proto.Challenge) {
                 if (key == null) {
                     // Вызов без ключа — доказать вход нечем: рвём, а не зависаем.
                     link.Shutdown("");
@@ -148,23 +132,23 @@ namespace TorvaVex {
                 string sig = key.Sign(QuavotraDevice.DeviceKey.LinkMessage(nonce,
                     Proto.Str(hello, "account_id"), Proto.Str(hello, "hwid"),
                     QuavotraDevice.DeviceKey.HostOf(url), key.Kid));
-                await link.SendAsync(Proto.PackJson(T_KEYANSWER, 0,
+                await link.SendAsync(Proto.PackJson(Proto.Proof, 0,
                     new Dictionary<string, object> { { "kid", key.Kid }, { "sig", sig } })).ConfigureAwait(false);
                 var second = await link.ReceiveMessageAsync(token).ConfigureAwait(false);
                 buf = second.Item1; len = second.Item2;
                 if (buf == null) throw new IOException("сервер закрыл соединение после подписи вызова");
                 Proto.Unpack(buf, len, out type, out chan);
-                info = Proto.ParseJson(buf, 5, len - 5);
+                info = Proto.ParseJson(buf, HDR, len - HDR);
             }
             // Отказ — протоколом, а не обрывом связи. Закрываем мягко.
-            if (type == T_DENIED) {
+            if (type == Proto.Deny) {
                 try {
                     await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).ConfigureAwait(false);
                 } catch (Exception) { }
                 throw new LinkDeniedException(Proto.Str(info, "code"), Proto.Str(info, "message"),
                     (int)Math.Max(0, Proto.Num(info, "retry_ms", 0)));
             }
-            if (type != T_WELCOME)
+            if (type != Proto.Welcome)
                 throw new IOException("нет WELCOME от сервера");
             link.Welcome = info;
             link.WelcomeAt = DateTime.UtcNow;
@@ -245,7 +229,7 @@ namespace TorvaVex {
                     Channel ch;
                     chans.TryGetValue(chan, out ch);
                     switch (type) {
-                    case T_GAME:
+                    case Proto.Data:
                         if (ch != null) {
                             Interlocked.Add(ref GameBytes, len - HDR);
                             // A copy is needed because rx is overwritten by the next receive.
@@ -253,38 +237,38 @@ namespace TorvaVex {
                             Buffer.BlockCopy(buf, HDR, pl, 0, pl.Length);
                             ch.EnqueueDown(pl);
                         } else if (chan != 0) {
-                            Post(T_GAME_CLOSE, chan); // канал неизвестен
+                            Post(Proto.Close, chan); // канал неизвестен
                         }
                         break;
-                    case T_GAME_OPEN: {
+                    case Proto.Open: {
                         var req = Proto.ParseJson(buf, HDR, len - HDR);
                         // Not awaited, so a slow TCP connect does not block the receive loop.
                         OpenGameAsync(chan, req); // не ждём: открытие может повиснуть до timeout
                         break;
                     }
-                    case T_GAME_EOF:
+                    case Proto.Eof:
                         if (ch != null) ch.OnRemoteEof();
                         break;
-                    case T_GAME_CLOSE:
+                    case Proto.Close:
                         if (ch != null) ch.Abort(false);
                         break;
-                    case T_GAME_OPEN_OK:
-                    case T_GAME_OPEN_ERR:
+                    case Proto.OpenOk:
+                    case Proto.OpenErr:
                         // TrySetResult ignores a repeated OK or ERR for the same channel.
-                        if (ch != null) ch.Opened.TrySetResult(type == T_GAME_OPEN_OK);
-                        if (type == T_GAME_OPEN_ERR && ch != null && ch.Pipelined)
+                        if (ch != null) ch.Opened.TrySetResult(type == Proto.OpenOk);
+                        if (type == Proto.OpenErr && ch != null && ch.Pipelined)
                             ch.FailApiAsync("Движок на сервере не ответил");
                         break;
-                    case T_PING: {
+                    case Proto.Ping: {
                         Interlocked.Increment(ref pingsIn);
                         byte[] data = new byte[len - HDR];
                         Buffer.BlockCopy(buf, HDR, data, 0, data.Length);
                         // Awaited inside the loop, so receiving pauses until the pong, which
                         // echoes the ping payload, is queued.
-                        await SendAsync(T_PONG, chan, data).ConfigureAwait(false);
+                        await SendAsync(Proto.Pong, chan, data).ConfigureAwait(false);
                         break;
                     }
-                    case T_NOTICE: {
+                    case Proto.Notice: {
                         string note = Encoding.UTF8.GetString(buf, HDR, len - HDR);
                         Log.Write("сервер: " + note);
                         try {
@@ -346,8 +330,8 @@ namespace TorvaVex {
             // TestRemap.Map below.
             if (!Allowlist.Allowed(host, port)) {
                 Log.Write("отказ: адрес не из разрешённого списка " + host + ":" + port);
-                await SafeJsonAsync(T_GAME_OPEN_ERR, chan, new Dictionary<string, object> {
-                    { "err", "EDENIED" }, { "msg", "адрес не разрешён" } }).ConfigureAwait(false);
+                await SafeJsonAsync(Proto.OpenErr, chan, new Dictionary<string, object> {
+                    { "err", Proto.EDenied }, { "msg", "адрес не разрешён" } }).ConfigureAwait(false);
                 return;
             }
             // Тестовая переадресация адреса подключения.
@@ -362,24 +346,24 @@ namespace TorvaVex {
                 if (await Task.WhenAny(connect, Task.Delay(timeout)).ConfigureAwait(false) != connect) {
                     tcp.Close();
                     connect.ContinueWith(t => { var x = t.Exception; }, TaskScheduler.Default); // не оставлять UnobservedTaskException
-                    await SafeJsonAsync(T_GAME_OPEN_ERR, chan, new Dictionary<string, object> {
-                        { "err", "ETIMEDOUT" }, { "msg", "нет ответа" } }).ConfigureAwait(false);
+                    await SafeJsonAsync(Proto.OpenErr, chan, new Dictionary<string, object> {
+                        { "err", Proto.ETimeout }, { "msg", "нет ответа" } }).ConfigureAwait(false);
                     return;
                 }
                 await connect.ConfigureAwait(false);
             } catch (Exception e) {
                 tcp.Close();
                 // Used for non-socket errors and for socket codes not mapped below.
-                string err = "EHOSTUNREACH";
+                string err = Proto.EUnreach;
                 SocketException s = e as SocketException;
                 if (s != null) {
-                    if (s.SocketErrorCode == SocketError.ConnectionRefused) err = "ECONNREFUSED";
+                    if (s.SocketErrorCode == SocketError.ConnectionRefused) err = Proto.ERefused;
                     else if (s.SocketErrorCode == SocketError.HostNotFound
                             || s.SocketErrorCode == SocketError.NoData
-                            || s.SocketErrorCode == SocketError.TryAgain) err = "ENOTFOUND";
-                    else if (s.SocketErrorCode == SocketError.TimedOut) err = "ETIMEDOUT";
+                            || s.SocketErrorCode == SocketError.TryAgain) err = Proto.ENotFound;
+                    else if (s.SocketErrorCode == SocketError.TimedOut) err = Proto.ETimeout;
                 }
-                await SafeJsonAsync(T_GAME_OPEN_ERR, chan, new Dictionary<string, object> {
+                await SafeJsonAsync(Proto.OpenErr, chan, new Dictionary<string, object> {
                     { "err", err }, { "msg", e.Message } }).ConfigureAwait(false);
                 return;
             }
@@ -390,7 +374,7 @@ namespace TorvaVex {
             Interlocked.Increment(ref GameOpens);
             string peer = "";
             try { peer = tcp.Client.RemoteEndPoint?.ToString() ?? ""; } catch (Exception) { }
-            await SafeJsonAsync(T_GAME_OPEN_OK, chan, new Dictionary<string, object> { { "peer", peer } }).ConfigureAwait(false);
+            await SafeJsonAsync(Proto.OpenOk, chan, new Dictionary<string, object> { { "peer", peer } }).ConfigureAwait(false);
             // Upstream pumping starts only after OPEN_OK has been queued.
             ch.PumpUpAsync();
         }
@@ -403,13 +387,13 @@ namespace TorvaVex {
         /// <summary>Канал для локального API-клиента.</summary>
         public async Task<Channel> OpenApiAsync(TcpClient local, int timeoutMs) {
             // High bit set, low 31 bits from a wrapping counter: the first call gives 0x80000001.
-            uint chan = (uint)(int.MinValue | (Interlocked.Increment(ref nextApi) & int.MaxValue));
+            uint chan = Proto.DeviceChanBit | (uint)(Interlocked.Increment(ref nextApi) & int.MaxValue);
             Channel ch = new Channel(this, chan, local);
             ch.Pipelined = PipelineApi;
             // Registered before API_OPEN so the server's OPEN_OK/ERR reply finds the channel.
             chans[chan] = ch;
             try {
-                await SendAsync(T_API_OPEN, chan).ConfigureAwait(false);
+                await SendAsync(Proto.ApiOpen, chan).ConfigureAwait(false);
                 // With pipelining, a later OPEN_ERR reaches the channel through FailApiAsync
                 // instead.
                 if (ch.Pipelined) return ch; // подтверждения открытия не ждём
