@@ -69,9 +69,9 @@ internal static class Allowlist
 
 internal static class TestRemap
 {
-    private static System.Collections.Generic.Dictionary<string, ValueTuple<string, int>> Load()
+    private static System.Collections.Generic.Dictionary<string, (string host, int port)> Load()
     {
-        var m = new System.Collections.Generic.Dictionary<string, ValueTuple<string, int>>(StringComparer.OrdinalIgnoreCase);
+        var m = new System.Collections.Generic.Dictionary<string, (string host, int port)>(StringComparer.OrdinalIgnoreCase);
         // Remapping applies only when KGSRV_TEST is exactly "1". The map is built once at type
         // init, so later environment changes are ignored.
         if (Environment.GetEnvironmentVariable("KGSRV_TEST") != "1") return m;
@@ -83,19 +83,19 @@ internal static class TestRemap
             int colon = kv[1].LastIndexOf(':');
             int port;
             if (colon > 0 && kv[1].Substring(0, colon) == "127.0.0.1" && int.TryParse(kv[1].Substring(colon + 1), out port))
-                m[kv[0].Trim()] = ValueTuple.Create("127.0.0.1", port);
+                m[kv[0].Trim()] = ("127.0.0.1", port);
         }
         return m;
     }
 
-    private static readonly System.Collections.Generic.Dictionary<string, ValueTuple<string, int>> Map_ = Load();
+    private static readonly System.Collections.Generic.Dictionary<string, (string host, int port)> Remaps = Load();
 
-    public static ValueTuple<string, int> Map(string host, int port)
+    public static (string host, int port) Map(string host, int port)
     {
-        ValueTuple<string, int> r;
+        (string host, int port) r;
         // The key is "host:port" and matched case-insensitively. Without an entry, the input comes
         // back unchanged.
-        return Map_.TryGetValue(host + ":" + port, out r) ? r : ValueTuple.Create(host, port);
+        return Remaps.TryGetValue(host + ":" + port, out r) ? r : (host, port);
     }
 }
 }
