@@ -62,9 +62,9 @@ namespace TorvaVex {
             object f;
             // A string is itself IEnumerable, so it is excluded; a missing or non-list "features"
             // value means no feature.
-            if (Welcome.TryGetValue("features", out f) && f is System.Collections.IEnumerable
+            if (Welcome.TryGetValue("features", out f) && f is System.Collections.IEnumerable list
                 && !(f is string)) {
-                foreach (object o in (System.Collections.IEnumerable)f)
+                foreach (object o in list)
                     if (o as string == name) return true;
             }
             return false;
@@ -112,9 +112,7 @@ namespace TorvaVex {
             await ws.ConnectAsync(new Uri(url), token).ConfigureAwait(false);
             Link link = new Link(ws, url) { onNotice = onNotice };
             await link.SendAsync(Proto.PackJson(Proto.Hello, 0, hello)).ConfigureAwait(false);
-            var first = await link.ReceiveMessageAsync(token).ConfigureAwait(false);
-            byte[] buf = first.Item1;
-            int len = first.Item2;
+            var (buf, len) = await link.ReceiveMessageAsync(token).ConfigureAwait(false);
             if (buf == null) throw new IOException("сервер закрыл соединение");
             byte type; uint chan;
             Proto.Unpack(buf, len, out type, out chan);
@@ -134,8 +132,7 @@ namespace TorvaVex {
                     QuavotraDevice.DeviceKey.HostOf(url), key.Kid));
                 await link.SendAsync(Proto.PackJson(Proto.Proof, 0,
                     new Dictionary<string, object> { { "kid", key.Kid }, { "sig", sig } })).ConfigureAwait(false);
-                var second = await link.ReceiveMessageAsync(token).ConfigureAwait(false);
-                buf = second.Item1; len = second.Item2;
+                (buf, len) = await link.ReceiveMessageAsync(token).ConfigureAwait(false);
                 if (buf == null) throw new IOException("сервер закрыл соединение после подписи вызова");
                 Proto.Unpack(buf, len, out type, out chan);
                 info = Proto.ParseJson(buf, HDR, len - HDR);
@@ -191,7 +188,7 @@ namespace TorvaVex {
         /// <summary>Одно сообщение сервера целиком в <see cref="rx"/>; буфер
         /// растёт вдвое, до 8 МБ. Текстовые сообщения пропускаются.</summary>
         /// <returns>(null, 0) — сервер закрыл соединение, сообщения нет</returns>
-        private async Task<ValueTuple<byte[], int>> ReceiveMessageAsync(CancellationToken ct) {
+        private async Task<(byte[] buf, int len)> ReceiveMessageAsync(CancellationToken ct) {
             int len = 0;
             while (true) {
                 // The buffer grows only when full: 64 KB doubled seven times is 8 MB, and a
@@ -206,23 +203,21 @@ namespace TorvaVex {
                 // Any frame counts as activity, including text and close frames.
                 LastRx = DateTime.UtcNow;
                 if (r.MessageType == WebSocketMessageType.Close)
-                    return new ValueTuple<byte[], int>(null, 0); // вежливое закрытие без сообщения
+                    return (null, 0); // вежливое закрытие без сообщения
                 len += r.Count;
                 if (r.EndOfMessage) {
                     if (r.MessageType == WebSocketMessageType.Text) { len = 0; continue; } // текстовые пропускаем
                     break;
                 }
             }
-            return new ValueTuple<byte[], int>(rx, len);
+            return (rx, len);
         }
 
         /// <summary>Разбор входящих: пакеты каналов рутируются.</summary>
         public async Task RunAsync() {
             try {
                 while (!closed) {
-                    var next = await ReceiveMessageAsync(cts.Token).ConfigureAwait(false);
-                    byte[] buf = next.Item1;
-                    int len = next.Item2;
+                    var (buf, len) = await ReceiveMessageAsync(cts.Token).ConfigureAwait(false);
                     if (buf == null) break; // закрытие сервером
                     byte type; uint chan;
                     Proto.Unpack(buf, len, out type, out chan);
@@ -335,9 +330,7 @@ namespace TorvaVex {
                 return;
             }
             // Тестовая переадресация адреса подключения.
-            ValueTuple<string, int> redr = TestRemap.Map(host, port);
-            string dialHost = redr.Item1;
-            int dialPort = redr.Item2;
+            var (dialHost, dialPort) = TestRemap.Map(host, port);
             // Dials over IPv4 only.
             TcpClient tcp = new TcpClient(AddressFamily.InterNetwork);
             try {
