@@ -39,7 +39,7 @@ internal sealed class Channel
     /// Swapped atomically so the callback fires at most once: WriteDownAsync takes it out with
     /// Exchange. Setting a new one arms it for the next downstream frame.
     /// </summary>
-    public System.Action OnFirstByte { set { Interlocked.Exchange(ref onFirstByte, value); } }
+    public Action OnFirstByte { set { Interlocked.Exchange(ref onFirstByte, value); } }
     public TaskCompletionSource<bool> Opened { get; } =
         new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
     public bool Closed { get { return closed != 0; } }
@@ -68,8 +68,8 @@ internal sealed class Channel
 
     public async Task PumpUpAsync()
     {
-        // Same size as Proto.MaxData, so each read fits into one Data frame.
-        byte[] buf = new byte[64 * 1024];
+        // Each read fits into one Data frame.
+        byte[] buf = new byte[Proto.MaxData];
         try
         {
             while (true)
@@ -166,7 +166,7 @@ internal sealed class Channel
         {
             // Splits into Data frames of at most 64 KiB. Example: 150000 bytes go as 65536, 65536
             // and 18928.
-            int n = Math.Min(count, 65536);
+            int n = Math.Min(count, Proto.MaxData);
             await link.SendAsync(Proto.Data, Id, buf, offset, n).ConfigureAwait(false);
             offset += n; count -= n;
         }
