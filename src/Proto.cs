@@ -59,19 +59,19 @@ internal static class Proto
 
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024 };
 
-    public static System.Collections.Generic.Dictionary<string, object> ParseJson(byte[] buf, int offset, int count)
+    public static Dictionary<string, object> ParseJson(byte[] buf, int offset, int count)
     {
         // Never returns null. Empty input, JSON null, non-object JSON and parse errors all give an
         // empty dictionary.
-        if (count <= 0) return new System.Collections.Generic.Dictionary<string, object>();
-        try { return Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(buf, offset, count)) ?? new System.Collections.Generic.Dictionary<string, object>(); }
-        catch (Exception) { return new System.Collections.Generic.Dictionary<string, object>(); }
+        if (count <= 0) return new Dictionary<string, object>();
+        try { return Json.Deserialize<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(buf, offset, count)) ?? new Dictionary<string, object>(); }
+        catch (Exception) { return new Dictionary<string, object>(); }
     }
 
-    public static System.Collections.Generic.Dictionary<string, object> ParseJson(string text)
+    public static Dictionary<string, object> ParseJson(string text)
     {
-        try { return Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(text) ?? new System.Collections.Generic.Dictionary<string, object>(); }
-        catch (Exception) { return new System.Collections.Generic.Dictionary<string, object>(); }
+        try { return Json.Deserialize<Dictionary<string, object>>(text) ?? new Dictionary<string, object>(); }
+        catch (Exception) { return new Dictionary<string, object>(); }
     }
 
     public static string ToJson(object obj)
@@ -79,7 +79,7 @@ internal static class Proto
         return Json.Serialize(obj);
     }
 
-    public static string Str(System.Collections.Generic.Dictionary<string, object> map, string key)
+    public static string Str(Dictionary<string, object> map, string key)
     {
         object v;
         if (map == null || !map.TryGetValue(key, out v) || v == null) return "";
@@ -87,7 +87,7 @@ internal static class Proto
         return Convert.ToString(v, CultureInfo.InvariantCulture);
     }
 
-    public static long Num(System.Collections.Generic.Dictionary<string, object> map, string key, long dflt = 0)
+    public static long Num(Dictionary<string, object> map, string key, long dflt = 0)
     {
         object v;
         if (map == null || !map.TryGetValue(key, out v) || v == null) return dflt;
