@@ -97,7 +97,7 @@ namespace TorvaVex
         // Where to move, or null to stay. Only the measured answer counts. The current server must
         // have answered too: with it unanswered the link is down anyway and moving would only choose
         // the one luckier in that moment.
-        internal static string Target(IList<ValueTuple<string, double, bool>> rows, string current)
+        internal static string Target(IList<(string url, double ms, bool skip)> rows, string current)
         {
             // Example: current 300 and best 100 gives 100 <= 210 and 200 >= 60, so move. Current
             // 150 and best 95 is 37 % faster but only 55 ms, so stay.
@@ -105,15 +105,15 @@ namespace TorvaVex
             bool here = false;
             foreach (var r in rows)
             {
-                if (r.Item1 == current) { now = r.Item2; here = true; }
+                if (r.url == current) { now = r.ms; here = true; }
             }
             if (!here || now == double.MaxValue) { return null; }
             // Unanswered and skipped servers are never candidates. Among equal times the first
             // listed wins, since OrderBy is stable.
-            var others = rows.Where(r => r.Item1 != current && r.Item2 != double.MaxValue && !r.Item3).ToList();
+            var others = rows.Where(r => r.url != current && r.ms != double.MaxValue && !r.skip).ToList();
             if (others.Count == 0) { return null; }
-            var best = others.OrderBy(r => r.Item2).First();
-            if (best.Item2 <= now * Ratio && now - best.Item2 >= MinMs) { return best.Item1; }
+            var best = others.OrderBy(r => r.ms).First();
+            if (best.ms <= now * Ratio && now - best.ms >= MinMs) { return best.url; }
             return null;
         }
 
@@ -272,7 +272,7 @@ namespace TorvaVex
                 host.Write(line + "остаюсь: нынешний сервер не ответил на замер");
                 return "silent";
             }
-            string to = Target(rows.Select(r => new ValueTuple<string, double, bool>(r.Url, r.Ms, r.Skip)).ToList(), current);
+            string to = Target(rows.Select(r => (r.Url, r.Ms, r.Skip)).ToList(), current);
             if (to == null)
             {
                 host.Write(line + "остаюсь: другой сервер не быстрее на " + Round((1 - Ratio) * 100) + " % и " + Round(MinMs) + " мс");

@@ -35,8 +35,7 @@ namespace TorvaVex
             public string PinnedKey() { return Pinned; }
             public Task<List<Top1Move.Row>> MeasureAsync()
             {
-                var act = OnMeasure;
-                if (act != null) { act(); }
+                OnMeasure?.Invoke();
                 // A copy, so later changes to Rows don't touch the numbers of a running check.
                 return Task.FromResult(Rows.ToList());
             }
@@ -80,18 +79,18 @@ namespace TorvaVex
             s("waiting none", Top1Move.Waiting("running", "final", ""));
             s("waiting paused", Top1Move.Waiting("paused", "final", "settle"));
             s("waiting collect", Top1Move.Waiting("running", "collect", "settle"));
-            s("target 300/100", Target(new List<ValueTuple<string, double, bool>> { new ValueTuple<string, double, bool>(Msk, 300, false), new ValueTuple<string, double, bool>(Ovh, 100, false) }, Msk));
+            s("target 300/100", Target(new List<(string, double, bool)> { (Msk, 300, false), (Ovh, 100, false) }, Msk));
             // 75 is above 70 % of 100, so there is no move.
-            s("target 25 %", Target(new List<ValueTuple<string, double, bool>> { new ValueTuple<string, double, bool>(Msk, 100, false), new ValueTuple<string, double, bool>(Ovh, 75, false) }, Msk));
+            s("target 25 %", Target(new List<(string, double, bool)> { (Msk, 100, false), (Ovh, 75, false) }, Msk));
             // 95 is within 70 % of 150, but it is only 55 ms faster.
-            s("target 55 ms", Target(new List<ValueTuple<string, double, bool>> { new ValueTuple<string, double, bool>(Msk, 150, false), new ValueTuple<string, double, bool>(Ovh, 95, false) }, Msk));
+            s("target 55 ms", Target(new List<(string, double, bool)> { (Msk, 150, false), (Ovh, 95, false) }, Msk));
             // 139 <= 140 and 61 >= 60: both limits are just met, so the result is Ovh.
-            s("target 30 % and 61 ms", Target(new List<ValueTuple<string, double, bool>> { new ValueTuple<string, double, bool>(Msk, 200, false), new ValueTuple<string, double, bool>(Ovh, 139, false) }, Msk));
-            s("target current silent", Target(new List<ValueTuple<string, double, bool>> { new ValueTuple<string, double, bool>(Msk, double.MaxValue, false), new ValueTuple<string, double, bool>(Ovh, 100, false) }, Msk));
-            s("target other silent", Target(new List<ValueTuple<string, double, bool>> { new ValueTuple<string, double, bool>(Msk, 300, false), new ValueTuple<string, double, bool>(Ovh, double.MaxValue, false) }, Msk));
+            s("target 30 % and 61 ms", Target(new List<(string, double, bool)> { (Msk, 200, false), (Ovh, 139, false) }, Msk));
+            s("target current silent", Target(new List<(string, double, bool)> { (Msk, double.MaxValue, false), (Ovh, 100, false) }, Msk));
+            s("target other silent", Target(new List<(string, double, bool)> { (Msk, 300, false), (Ovh, double.MaxValue, false) }, Msk));
             // C3 is the fastest but busy, so Ovh at 150 wins.
-            s("target skips busy", Target(new List<ValueTuple<string, double, bool>> { new ValueTuple<string, double, bool>(Msk, 300, false), new ValueTuple<string, double, bool>(C3, 100, true), new ValueTuple<string, double, bool>(Ovh, 150, false) }, Msk));
-            s("target current not listed", Target(new List<ValueTuple<string, double, bool>> { new ValueTuple<string, double, bool>(Ovh, 100, false) }, Msk));
+            s("target skips busy", Target(new List<(string, double, bool)> { (Msk, 300, false), (C3, 100, true), (Ovh, 150, false) }, Msk));
+            s("target current not listed", Target(new List<(string, double, bool)> { (Ovh, 100, false) }, Msk));
             s("player of file", Top1Move.PlayerOf("stats/gold_miner_top1/16843213.json") ?? "");
             s("player of subdir", Top1Move.PlayerOf("stats/gold_miner_top1/x/1.json") ?? "");
             s("player of other dir", Top1Move.PlayerOf("stats/16843213.json") ?? "");
@@ -188,7 +187,7 @@ namespace TorvaVex
             var sv = Proto.ParseJson(File.ReadAllText(Path.Combine(dir, "runtime", "kgsync", "top1_move.json"), Encoding.UTF8));
             // Expected to hold 1001:E1, 1013:E1 and 1015:E1, with last_at equal to the move of
             // 1015.
-            var moved = sv.ContainsKey("moved") && sv["moved"] is ArrayList ? Enumerable.Cast<object>((IEnumerable)(ArrayList)sv["moved"]).Select(x => Convert.ToString(x)).ToList() : new List<string>();
+            var moved = sv.ContainsKey("moved") && sv["moved"] is ArrayList list ? list.Cast<object>().Select(x => Convert.ToString(x)).ToList() : new List<string>();
             return Proto.ToJson(new Dictionary<string, object>
             {
                 {"steps", steps},
@@ -222,7 +221,7 @@ namespace TorvaVex
             File.SetLastWriteTimeUtc(path, t);
         }
 
-        internal static string Target(IList<ValueTuple<string, double, bool>> rows, string current)
+        internal static string Target(IList<(string url, double ms, bool skip)> rows, string current)
         {
             return Top1Move.Target(rows, current) ?? "";
         }
