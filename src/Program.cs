@@ -104,8 +104,7 @@ namespace TorvaVex
                 // All steps share one captured time, so the results do not depend on how long the
                 // test takes to run.
                 DateTime now = DateTime.UtcNow;
-                var now0 = new DateTimeOffset(now);
-                long nowMs = now0.ToUnixTimeMilliseconds();
+                long nowMs = new DateTimeOffset(now).ToUnixTimeMilliseconds();
                 var steps = new List<object>();
                 void T(string what, object result) => steps.Add(new Dictionary<string, object> { ["step"] = what, ["result"] = result });
                 T("frozen 26/24/0", Connector.IsFrozen(S(26), S(24), 0));
@@ -116,8 +115,8 @@ namespace TorvaVex
                 const string msk = "wss://relay.example/v1/link";
                 T("ovh frozen 1", c.NoteLife(ovh, S(35), now, true, out _));
                 T("ovh bad yet 1", c.BadNow(ovh));
-                T("ovh frozen 2", c.NoteLife(ovh, S(35), now, true, out int oovh));
-                T("ovh frozen seen", oovh);
+                T("ovh frozen 2", c.NoteLife(ovh, S(35), now, true, out int ovhFrozenSeen));
+                T("ovh frozen seen", ovhFrozenSeen);
                 T("ovh bad 2", c.BadNow(ovh));
                 T("msk short 1", c.NoteLife(msk, S(30), now, false, out _));
                 T("msk short 2", c.NoteLife(msk, S(30), now, false, out _));
@@ -235,7 +234,7 @@ namespace TorvaVex
                 J("defer a s4 @11", j.Defer(rel, "s4", t0.AddSeconds(11)));
                 J("defer a delete @12", j.Defer(rel, null, t0.AddSeconds(12)));
                 J("defer a s5 @13", j.Defer(rel, "s5", t0.AddSeconds(13)));
-                j.Requeue(new[] { new System.Collections.Generic.KeyValuePair<string, string>(rel, "s4") });
+                j.Requeue(new[] { new KeyValuePair<string, string>(rel, "s4") });
                 J("requeue a s4 keeps s5", j.TakeDue(t0.AddSeconds(20))[0].Value);
                 J("defer a s6 @21 after due", j.Defer(rel, "s6", t0.AddSeconds(21)));
                 j.Pulled(rel, t0.AddSeconds(21));
@@ -256,10 +255,10 @@ namespace TorvaVex
             }
             if (args[0] == "--selftest-delete")
             {
-                var prov = System.Security.Cryptography.CngProvider.MicrosoftSoftwareKeyStorageProvider;
-                if (System.Security.Cryptography.CngKey.Exists(keyName, prov))
+                var prov = CngProvider.MicrosoftSoftwareKeyStorageProvider;
+                if (CngKey.Exists(keyName, prov))
                 {
-                    using (var gone = System.Security.Cryptography.CngKey.Open(keyName, prov))
+                    using (var gone = CngKey.Open(keyName, prov))
                         gone.Delete();
                     Console.WriteLine("deleted");
                 }
