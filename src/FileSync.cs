@@ -478,7 +478,7 @@ namespace TorvaVex
             catch (Exception)
             {
                 // Переименовать не вышло — копируем с общим доступом и удаляем исходный.
-                try { byte[] data; bool busy; data = ReadShared(from, out busy); if (data == null || busy) return; File.WriteAllBytes(to, data); File.Delete(from); }
+                try { bool busy; var data = ReadShared(from, out busy); if (data == null || busy) return; File.WriteAllBytes(to, data); File.Delete(from); }
                 catch (Exception) { }
             }
         }
@@ -494,7 +494,7 @@ namespace TorvaVex
                 cursor = Proto.Num(state, "cursor", 0);
                 syncSrv = Proto.Str(state, "srv");
                 // Only a JSON boolean true turns pull-only mode on.
-                pullOnly = state.TryGetValue("pull", out var pull) && pull is bool && (bool)pull;
+                pullOnly = state.TryGetValue("pull", out var pull) && pull is true;
                 if (state.TryGetValue("files", out var files) && files is Dictionary<string, object> map)
                     bases = map.ToDictionary(kv => kv.Key, kv => Convert.ToString(kv.Value));
                 // The saved copies match what was loaded, so SaveState skips rewriting unchanged
@@ -684,7 +684,7 @@ namespace TorvaVex
             // Своя правка уходит на сервер вместе с базой; при встречной правке сервер сливает их.
             var uploaded = await UploadAsync(rel, local, baseSha, BaseData(rel), ct).ConfigureAwait(false);
             object res; var resSha = uploaded.TryGetValue("sha", out res) && res != null ? Convert.ToString(res) : null;
-            object m; bool merged = uploaded.TryGetValue("merged", out m) && m is bool && (bool)m;
+            object m; bool merged = uploaded.TryGetValue("merged", out m) && m is true;
             // The base moves to our bytes only when the server stored exactly them. A merge, or
             // any other resulting hash, is pulled back so the device gets the server's result.
             if (!merged && resSha == localSha)
@@ -810,7 +810,7 @@ namespace TorvaVex
                         var res = await poll.ConfigureAwait(false);
                         delay = RetryMinMs;
                         // Журнал сервера начат заново — полная сверка.
-                        object resetFlag; if (res.TryGetValue("reset", out resetFlag) && resetFlag is bool && (bool)resetFlag)
+                        object resetFlag; if (res.TryGetValue("reset", out resetFlag) && resetFlag is true)
                         { epoch = Proto.Str(res, "epoch"); cursor = 0; break; }
                         await ApplyChangesAsync(res, ct).ConfigureAwait(false);
                     }
@@ -844,10 +844,10 @@ namespace TorvaVex
                     var rel = Proto.Str(entry, "p");
                     // Paths outside the scope or excluded by Rel are ignored.
                     if (Rel(Full(rel)) == null) continue;
-                    object rawSha; var resSha = entry.TryGetValue("sha", out rawSha) && rawSha != null ? Convert.ToString(rawSha) : null;
+                    object rawSha; var serverSha = entry.TryGetValue("sha", out rawSha) && rawSha != null ? Convert.ToString(rawSha) : null;
                     // Entries the throttle holds back are reconciled later by FlushDeferredAsync.
-                    if (journal.Defer(rel, resSha, now)) continue;
-                    await SafeReconcileAsync(rel, resSha, true, ct).ConfigureAwait(false);
+                    if (journal.Defer(rel, serverSha, now)) continue;
+                    await SafeReconcileAsync(rel, serverSha, true, ct).ConfigureAwait(false);
                 }
             }
             epoch = Proto.Str(res, "epoch");
@@ -894,23 +894,23 @@ namespace TorvaVex
         async Task FullSyncAsync(string srv, string dataSrv, CancellationToken ct)
         {
             if (owner.Holding) return;
-            string accBase;
+            string knownSrv;
             bool pull;
-            lock (stateGate) { accBase = syncSrv; pull = pullOnly; }
+            lock (stateGate) { knownSrv = syncSrv; pull = pullOnly; }
             // Deferred journal entries are dropped because the full listing covers every file.
             journal.ClearDeferred();
             // A move is a recorded server different from the current one, or the mark of an
             // unfinished move. It never applies in pull-only mode.
-            bool moved = !pull && (accBase == MovingMark || (!string.IsNullOrEmpty(accBase) && !string.Equals(accBase, srv, StringComparison.Ordinal)));
-            bool follow = moved && FollowsData(accBase, srv, dataSrv);
+            bool moved = !pull && (knownSrv == MovingMark || (!string.IsNullOrEmpty(knownSrv) && !string.Equals(knownSrv, srv, StringComparison.Ordinal)));
+            bool follow = moved && FollowsData(knownSrv, srv, dataSrv);
             if (pull) Log.Write("синхронизация: лицензия на устройстве сменилась — первая сверка только скачивает данные с сервера " + srv);
-            if (follow) Log.Write("синхронизация: другой сервер (" + accBase + " → " + srv + "), лицензия работала последней на нём — главная копия сервера, файлы только с устройства отправляю");
+            if (follow) Log.Write("синхронизация: другой сервер (" + knownSrv + " → " + srv + "), лицензия работала последней на нём — главная копия сервера, файлы только с устройства отправляю");
             else if (moved)
             {
                 // Переезд отмечается до сверки, чтобы прерванный переезд продолжился.
                 lock (stateGate) syncSrv = MovingMark;
                 SaveState();
-                Log.Write("синхронизация: другой сервер (" + (accBase == MovingMark ? "переезд не был закончен" : accBase) + " → " + srv + "), главная — копия устройства");
+                Log.Write("синхронизация: другой сервер (" + (knownSrv == MovingMark ? "переезд не был закончен" : knownSrv) + " → " + srv + "), главная — копия устройства");
             }
 
             // epoch empty, cursor 0 and wait 0 request the complete current listing without
@@ -937,11 +937,10 @@ namespace TorvaVex
             using (var gate = new SemaphoreSlim(SyncParallel))
             {
                 var work = new List<Task>();
-                foreach (var file in all)
+                foreach (var rel in all)
                 {
                     try { await gate.WaitAsync(stop.Token).ConfigureAwait(false); }
                     catch (OperationCanceledException) { break; }
-                    var rel = file;
                     var onServer = server.TryGetValue(rel, out var sha) ? sha : null;
                     // A path listed with a null hash differs from a path the server did not list
                     // at all.
