@@ -23,12 +23,12 @@ namespace TorvaVex {
         };
 
         public static JournalThrottle FromEnvironment() {
-            string mock = Environment.GetEnvironmentVariable("KGSRV_TEST");
+            string testMode = Environment.GetEnvironmentVariable("KGSRV_TEST");
             int sec;
             // The test override applies only when KGSRV_TEST is exactly "1" and
             // KGSRV_JOURNAL_MIN_S parses to a positive integer; otherwise the default intervals
             // are used.
-            if (mock == "1" && int.TryParse(
+            if (testMode == "1" && int.TryParse(
                     Environment.GetEnvironmentVariable("KGSRV_JOURNAL_MIN_S"),
                     out sec) && sec > 0) {
                 var rules = new List<KeyValuePair<string, TimeSpan>>();
